@@ -76,7 +76,7 @@ namespace Updater
                     }
 
                     Process terminatedProcess = TerminateProcess(ARG_TARGE_PID);
-                    if (terminatedProcess is not null && !terminatedProcess.HasExited) return;
+                    if (terminatedProcess is not null && !terminatedProcess.HasExited) throw new TimeoutException($"Process {ARG_TARGE_PID} has not exited.");
 
                     string filePath = Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME);
                     File.WriteAllBytes(filePath, fileBytes.ToArray());

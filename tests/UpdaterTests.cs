@@ -83,7 +83,8 @@ public class UpdaterTests
             Assert.True(target.WaitForExit(5000));
             string dir = Run(stubborn.Id, "2");
             Assert.False(stubborn.HasExited);
-            Assert.Empty(Directory.GetFileSystemEntries(dir));
+            Assert.False(File.Exists(Path.Combine(dir, "GEM_app.exe")));
+            Assert.EndsWith("FAIL !!", Log(dir));
         }
         finally { target.Kill(); stubborn.Kill(); }
     }
