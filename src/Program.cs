@@ -11,7 +11,7 @@ namespace Updater
     {
         private static readonly string[] ARGS = Environment.GetCommandLineArgs();
         private static readonly string ARG_TARGET_FILE = ARGS[1].Trim();
-        private static readonly int ARG_TARGE_PID = Convert.ToInt32(ARGS[2].Trim());
+        private static readonly int ARG_TARGET_PID = Convert.ToInt32(ARGS[2].Trim());
         private static readonly string ARG_TARGET_VERSION = ARGS[3].Trim();
         private static readonly string CDN_URL = $"{ARGS[4].Trim()}/{ARG_TARGET_FILE}";
 
@@ -75,8 +75,8 @@ namespace Updater
                         fileBytes.Add((byte)read);
                     }
 
-                    Process terminatedProcess = TerminateProcess(ARG_TARGE_PID);
-                    if (terminatedProcess is not null && !terminatedProcess.HasExited) throw new TimeoutException($"Process {ARG_TARGE_PID} has not exited.");
+                    Process terminatedProcess = TerminateProcess(ARG_TARGET_PID);
+                    if (terminatedProcess is not null && !terminatedProcess.HasExited) throw new TimeoutException($"Process {ARG_TARGET_PID} has not exited.");
 
                     string filePath = Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME);
                     File.WriteAllBytes(filePath, fileBytes.ToArray());
