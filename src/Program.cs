@@ -81,8 +81,7 @@ namespace Updater
                     string filePath = Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME);
                     File.WriteAllBytes(filePath, fileBytes.ToArray());
 
-                    string executePath = Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME);
-                    Process.Start(executePath);
+                    Process.Start(filePath);
 
                     string dir = Path.Combine(Environment.CurrentDirectory, "Log");
                     string file = Path.Combine(dir, "log.txt");
